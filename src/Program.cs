@@ -9,7 +9,8 @@ using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using log4net;
 using Microsoft.Win32.TaskScheduler;
-using Nito.AsyncEx;
+using Nito.AsyncEx.Synchronous;
+using Task = System.Threading.Tasks.Task;
 
 namespace KeepWebsitesAlive
 {
