@@ -44,8 +44,8 @@ namespace KeepWebsitesAlive
             {
                 // Registration happens only once; an existing task with this name is left
                 // untouched, even if its settings differ.
-                bool exits = taskService.AllTasks.Any(t => t.Name == "KeepWebsitesAlive");
-                if (exits) return;
+                bool exists = taskService.AllTasks.Any(t => t.Name == "KeepWebsitesAlive");
+                if (exists) return;
 
                 TaskDefinition taskDefinition = taskService.NewTask();
                 taskDefinition.RegistrationInfo.Description = "Keep websites alive by sending a HEAD request";
